@@ -57,7 +57,6 @@ public abstract class WrapperTest : IDisposable
     /// </summary>
     protected void Recreate(string table, params string[] sqls)
     {
-        Wrapper.ExecuteNonQueryCommand($"DROP VIEW IF EXISTS \"PUBLIC\".\"{table}\"");
         Wrapper.ExecuteNonQueryCommand($"DROP TABLE IF EXISTS \"PUBLIC\".\"{table}\"");
         foreach (var sql in sqls)
         {
