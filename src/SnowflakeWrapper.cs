@@ -787,8 +787,7 @@ namespace SnowflakeWrapper
 
                 var sbList = new List<string>();
 
-                // The text of this statement omits the PROCEDURE keyword after CREATE OR REPLACE.
-                sbList.Add(@"CREATE OR REPLACE " + SnowflakeDBUtilities.Instance.GetWrapperFullName(storedProcedureName, schema) + @" " + signature);
+                sbList.Add(@"CREATE OR REPLACE PROCEDURE " + SnowflakeDBUtilities.Instance.GetWrapperFullName(storedProcedureName, schema) + @" " + signature);
                 sbList.Add(@"RETURNS " + dataType);
                 sbList.Add(@"LANGUAGE " + language);
                 sbList.Add(@"AS");
