@@ -12,17 +12,14 @@ public class ConnectionTests : WrapperTest
     {
     }
 
-    private long Sessions() => Convert.ToInt64(Scalar("SELECT count(*) FROM pg_stat_activity WHERE usename = 'snow'"));
-
     [Fact]
     public void ConnectOpensASessionThatDisposeCloses()
     {
-        var before = Sessions();
         var other = new SnowflakeWrapper(Fixture.ConnectionString());
-        Assert.Equal(before + 1, Sessions());
         Assert.Equal("snowtest", other.CreateConnectionStringBuilder(Fixture.ConnectionString())["db"]);
+        var backend = other.FillData("SELECT pg_backend_pid()").Rows[0][0];
         other.Dispose();
-        Assert.Equal(before, Sessions());
+        Assert.True(SpinWait.SpinUntil(() => (long)Scalar($"SELECT count(*) FROM pg_stat_activity WHERE pid = {backend}") == 0, 5000));
     }
 
     [Fact]
