@@ -1,6 +1,5 @@
 -- Replacement for the Snowflake service: the schemas, catalog views and functions that a Snowflake
--- database has and PostgreSQL lacks. Run at each login.
-CREATE SCHEMA IF NOT EXISTS "PUBLIC";
+-- database has and PostgreSQL lacks. Run at a login when the database holds another version.
 CREATE SCHEMA IF NOT EXISTS "INFORMATION_SCHEMA";
 
 -- Snowflake's text of a column type, e.g. VARCHAR(20) or NUMBER(38,0).

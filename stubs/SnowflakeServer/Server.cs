@@ -18,6 +18,8 @@ namespace SnowflakeServer
         private static readonly Regex QuotedParts = new Regex(@"('(?:[^']|'')*'|""(?:[^""]|"""")*""|\$\$.*?\$\$)", RegexOptions.Singleline);
         private static readonly DateTime Epoch = new DateTime(1970, 1, 1);
         private static readonly object CatalogLock = new object();
+        private static readonly string Catalog = new StreamReader(typeof(Server).Assembly.GetManifestResourceStream("Catalog.sql")).ReadToEnd();
+        private static readonly string CatalogVersion = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(Catalog)));
         private readonly HttpListener _listener = new HttpListener();
         private readonly ConcurrentDictionary<string, NpgsqlConnection> _sessions = new ConcurrentDictionary<string, NpgsqlConnection>();
         private readonly string _pgHost;
@@ -112,8 +114,13 @@ namespace SnowflakeServer
             connection.Open();
             lock (CatalogLock)
             {
-                using var reader = new StreamReader(typeof(Server).Assembly.GetManifestResourceStream("Catalog.sql"));
-                new NpgsqlCommand(reader.ReadToEnd(), connection).ExecuteNonQuery();
+                // The catalog is replaced only when it changed, so that logins never wait for the
+                // locks of another session's open transaction.
+                var installed = new NpgsqlCommand("CREATE SCHEMA IF NOT EXISTS \"PUBLIC\"; SELECT obj_description(to_regnamespace('\"INFORMATION_SCHEMA\"'))", connection).ExecuteScalar();
+                if (installed as string != CatalogVersion)
+                {
+                    new NpgsqlCommand($"{Catalog} COMMENT ON SCHEMA \"INFORMATION_SCHEMA\" IS '{CatalogVersion}'", connection).ExecuteNonQuery();
+                }
             }
             new NpgsqlCommand($"SET search_path TO \"{schema.Replace("\"", "\"\"")}\", public", connection).ExecuteNonQuery();
             var token = Guid.NewGuid().ToString();
