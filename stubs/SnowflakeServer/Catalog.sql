@@ -73,12 +73,12 @@ WHERE a.attrelid = t AND a.attnum > 0 AND NOT a.attisdropped
 ORDER BY a.attnum
 $$;
 
--- ALTER TABLE ... DROP UNIQUE (column).
-CREATE OR REPLACE FUNCTION "INFORMATION_SCHEMA".drop_unique(t regclass, col text) RETURNS text LANGUAGE plpgsql AS $$
+-- ALTER TABLE ... DROP UNIQUE (column) and DROP PRIMARY KEY.
+CREATE OR REPLACE FUNCTION "INFORMATION_SCHEMA".drop_constraint(t regclass, kind "char", col text) RETURNS text LANGUAGE plpgsql AS $$
 DECLARE constraint_name text;
 BEGIN
     SELECT k.conname INTO STRICT constraint_name FROM pg_constraint k JOIN pg_attribute a ON a.attrelid = t AND a.attnum = ANY (k.conkey)
-    WHERE k.conrelid = t AND k.contype = 'u' AND a.attname = col LIMIT 1;
+    WHERE k.conrelid = t AND k.contype = kind AND (col IS NULL OR a.attname = col) LIMIT 1;
     EXECUTE format('ALTER TABLE %s DROP CONSTRAINT %I', t, constraint_name);
     RETURN constraint_name;
 END

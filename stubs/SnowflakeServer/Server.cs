@@ -224,7 +224,17 @@ namespace SnowflakeServer
             {
                 var column = match.Groups[2].Value;
                 column = column.StartsWith('"') ? column[1..^1].Replace("\"\"", "\"") : column.ToLowerInvariant();
-                return $"SELECT \"INFORMATION_SCHEMA\".drop_unique({Literal(match.Groups[1].Value)}, {Literal(column)})";
+                return $"SELECT \"INFORMATION_SCHEMA\".drop_constraint({Literal(match.Groups[1].Value)}, 'u', {Literal(column)})";
+            }
+            if ((match = Regex.Match(sql, @"^ALTER\s+TABLE\s+(.+?)\s+DROP\s+PRIMARY\s+KEY$", RegexOptions.IgnoreCase)).Success)
+            {
+                return $"SELECT \"INFORMATION_SCHEMA\".drop_constraint({Literal(match.Groups[1].Value)}, 'p', NULL)";
+            }
+            // ALTER COLUMN c <type> [NOT NULL | NULL] restates the type and, when given, the requiredness.
+            if ((match = Regex.Match(sql, $@"^(ALTER\s+TABLE\s+.+?\s+)(ALTER\s+COLUMN\s+{Name})\s+(?!(?:SET|DROP|TYPE)\b)(.+?)(?:\s+(NOT\s+)?(NULL))?$", RegexOptions.IgnoreCase | RegexOptions.Singleline)).Success)
+            {
+                var column = match.Groups[2].Value;
+                sql = $"{match.Groups[1].Value}{column} TYPE {match.Groups[3].Value}" + (match.Groups[5].Success ? $", {column} {(match.Groups[4].Success ? "SET" : "DROP")} NOT NULL" : "");
             }
             if ((match = Regex.Match(sql, $@"^CALL\s+((?:{Name}\.)*({Name}))\s*\((.*)\)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)).Success)
             {
@@ -298,7 +308,7 @@ namespace SnowflakeServer
             if (type == typeof(decimal)) return ("fixed", scale ?? 9);
             if (type == typeof(double) || type == typeof(float)) return ("real", 0);
             if (type == typeof(bool)) return ("boolean", 0);
-            if (type == typeof(TimeSpan)) return ("time", 9);
+            if (type == typeof(TimeSpan) || type == typeof(TimeOnly)) return ("time", 9);
             if (type == typeof(byte[])) return ("binary", 0);
             if (type == typeof(DateTime))
             {
@@ -325,6 +335,7 @@ namespace SnowflakeServer
                 DateTime d when typeName == "date" => ((int)(d - Epoch).TotalDays).ToString(invariant),
                 DateTime d => ((d - Epoch).Ticks / 10_000_000m).ToString(invariant),
                 TimeSpan t => (t.Ticks / 10_000_000m).ToString(invariant),
+                TimeOnly t => (t.Ticks / 10_000_000m).ToString(invariant),
                 double d => d.ToString("R", invariant),
                 float f => f.ToString("R", invariant),
                 byte[] bytes => Convert.ToHexString(bytes),

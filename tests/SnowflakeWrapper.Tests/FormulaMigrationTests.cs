@@ -82,9 +82,13 @@ public class FormulaMigrationTests : WrapperTest
             new FgcColumnDefine { Name = "ID", DBType = "INTEGER", Require = true, AutoIncrement = true, AutoIncrementSeed = 1, AutoIncrementStep = 1 },
             new FgcColumnDefine { Name = "NAME", DBType = "varchar(30)", IsUnique = true }
         };
+        var newKey = new FgcPrimaryKeyDefine { PrimaryKeys = { "\"ID\"", "\"AT\"" } };
         var sqls = builder.GetCreateTableSql("PUBLIC", "T17", columns, new FgcPrimaryKeyDefine { PrimaryKeys = { "\"ID\"" } })
             .Concat(builder.GetRenameTableSql("PUBLIC", "T17", "T17B"))
             .Concat(builder.GetCreateColumnSql("PUBLIC", "T17B", new FgcColumnDefine { Name = "AT", DBType = "TIME" }))
+            .Concat(builder.GetDropPrimaryKeysSql("PUBLIC", "T17B", new FgcPrimaryKeyDefine { PrimaryKeys = { "\"ID\"" } }, newKey))
+            .Concat(builder.GetAddPrimaryKeysSql("PUBLIC", "T17B", new FgcPrimaryKeyDefine { PrimaryKeys = { "\"ID\"" } }, newKey))
+            .Concat(builder.GetMigrateColumnSql("PUBLIC", "T17B", columns[1], new FgcColumnDefine { Name = "NAME", DBType = "varchar(40)", Require = true, IsUnique = true }))
             .Concat(builder.GetCreateViewSql("PUBLIC", "V17", "SELECT \"NAME\", \"AT\" FROM \"PUBLIC\".\"T17B\""));
         foreach (var sql in sqls)
         {
@@ -92,7 +96,8 @@ public class FormulaMigrationTests : WrapperTest
         }
         var table = Wrapper.GetTableDefine("PUBLIC", "T17B");
         Assert.Equal("ID NAME AT", string.Join(" ", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
-        Assert.Equal(("ID", "true"), (table.PrimaryKey.Single().ColumnName, table.Columns["NAME"].ExtendedProperties["ForguncyUnique"]));
+        Assert.Equal("ID AT", string.Join(" ", table.PrimaryKey.Select(c => c.ColumnName)));
+        Assert.Equal((40, false, "true"), (table.Columns["NAME"].ExtendedProperties["LinkedDBColumnCharLength"], table.Columns["NAME"].AllowDBNull, table.Columns["NAME"].ExtendedProperties["ForguncyUnique"]));
         Assert.True(Wrapper.IsViewExist("PUBLIC", "V17"));
     }
 

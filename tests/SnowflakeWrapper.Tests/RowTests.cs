@@ -14,13 +14,13 @@ public class RowTests : WrapperTest
     public RowTests(ServerFixture fixture) : base(fixture)
     {
         Recreate("T9", $"CREATE TABLE {Table} (\"ID\" INTEGER IDENTITY (1, 1), \"S\" varchar(20), \"I\" INTEGER, \"D\" NUMBER(10,2), " +
-            "\"B\" BOOLEAN, \"TS\" TIMESTAMP_NTZ, \"AT\" TIME, \"N\" varchar(10), \"E\" varchar(10), PRIMARY KEY (\"ID\"))");
+            "\"B\" BOOLEAN, \"TS\" TIMESTAMP_NTZ, \"AT\" TIME DEFAULT '08:30:00', \"N\" varchar(10), \"E\" varchar(10), PRIMARY KEY (\"ID\"))");
     }
 
     private static Dictionary<string, object> Values(object i) => new Dictionary<string, object>
     {
         ["S"] = "abc", ["I"] = i, ["D"] = 12.5m, ["B"] = true, ["TS"] = new DateTime(2024, 1, 2, 3, 4, 5),
-        ["AT"] = new TimeSpan(13, 5, 0), ["N"] = null, ["E"] = ""
+        ["AT"] = new TimeSpan(13, 5, 30), ["N"] = null, ["E"] = ""
     };
 
     [Fact]
@@ -30,7 +30,7 @@ public class RowTests : WrapperTest
         await Wrapper.InsertRowAsync("PUBLIC", "T9", Values(8), null);
         Assert.Equal(2, Wrapper.LastInsertId);
         var row = Wrapper.FillData($"SELECT \"S\", \"I\", \"D\", \"B\", \"TS\", \"AT\"::text AS \"AT\", \"N\", \"E\" FROM {Table} WHERE \"ID\" = 2").Rows[0];
-        Assert.Equal(new object[] { "abc", 8L, 12.50m, true, new DateTime(2024, 1, 2, 3, 4, 5), "13:05:00", DBNull.Value, DBNull.Value }, row.ItemArray);
+        Assert.Equal(new object[] { "abc", 8L, 12.50m, true, new DateTime(2024, 1, 2, 3, 4, 5), "13:05:30", DBNull.Value, DBNull.Value }, row.ItemArray);
     }
 
     [Fact]
@@ -58,7 +58,9 @@ public class RowTests : WrapperTest
     public async Task TimeValuesAreReadAsTimeSpan()
     {
         await Wrapper.InsertRowAsync("PUBLIC", "T9", Values(1), null);
-        Assert.Equal(new TimeSpan(13, 5, 0), Wrapper.GetTableData("PUBLIC", "T9").Rows[0]["AT"]);
+        Assert.Equal(new TimeSpan(13, 5, 30), Wrapper.GetTableData("PUBLIC", "T9").Rows[0]["AT"]);
+        var define = Wrapper.GetTableDefine("PUBLIC", "T9").Columns["AT"];
+        Assert.Equal((typeof(TimeSpan), "'08:30:00'"), (define.DataType, define.ExtendedProperties["LinkedDBColumnDefaultValue"]));
         var column = new DataColumn("AT", typeof(TimeSpan)) { AllowDBNull = false };
         Assert.Null(Wrapper.ConvertColumnValueWhenFillTableData(column, "not a time"));
         column.AllowDBNull = true;
