@@ -82,12 +82,13 @@ public class FormulaMigrationTests : WrapperTest
             new FgcColumnDefine { Name = "ID", DBType = "INTEGER", Require = true, AutoIncrement = true, AutoIncrementSeed = 1, AutoIncrementStep = 1 },
             new FgcColumnDefine { Name = "NAME", DBType = "varchar(30)", IsUnique = true }
         };
+        var oldKey = new FgcPrimaryKeyDefine { PrimaryKeys = { "\"ID\"" } };
         var newKey = new FgcPrimaryKeyDefine { PrimaryKeys = { "\"ID\"", "\"AT\"" } };
-        var sqls = builder.GetCreateTableSql("PUBLIC", "T17", columns, new FgcPrimaryKeyDefine { PrimaryKeys = { "\"ID\"" } })
+        var sqls = builder.GetCreateTableSql("PUBLIC", "T17", columns, oldKey)
             .Concat(builder.GetRenameTableSql("PUBLIC", "T17", "T17B"))
             .Concat(builder.GetCreateColumnSql("PUBLIC", "T17B", new FgcColumnDefine { Name = "AT", DBType = "TIME" }))
-            .Concat(builder.GetDropPrimaryKeysSql("PUBLIC", "T17B", new FgcPrimaryKeyDefine { PrimaryKeys = { "\"ID\"" } }, newKey))
-            .Concat(builder.GetAddPrimaryKeysSql("PUBLIC", "T17B", new FgcPrimaryKeyDefine { PrimaryKeys = { "\"ID\"" } }, newKey))
+            .Concat(builder.GetDropPrimaryKeysSql("PUBLIC", "T17B", oldKey, newKey))
+            .Concat(builder.GetAddPrimaryKeysSql("PUBLIC", "T17B", oldKey, newKey))
             .Concat(builder.GetMigrateColumnSql("PUBLIC", "T17B", columns[1], new FgcColumnDefine { Name = "NAME", DBType = "varchar(40)", Require = true, IsUnique = true }))
             .Concat(builder.GetCreateViewSql("PUBLIC", "V17", "SELECT \"NAME\", \"AT\" FROM \"PUBLIC\".\"T17B\""));
         foreach (var sql in sqls)
