@@ -63,9 +63,9 @@ namespace SnowflakeWrapper
                 var translatedExpList = _sqlTranslatorContext.GetTranslatedCalcExpressionList(expressionList);
                 for (int i = 0; i < translatedExpList.Count; i++)
                 {
-                    // Each argument is wrapped in its own CASE expression, so the expression text
-                    // appears twice per argument in the SQL.
-                    translatedExpList[i] = $"(CASE WHEN ({translatedExpList[i]}) IS NULL THEN NULL ELSE ({translatedExpList[i]}) END)";
+                    // CONCAT gives NULL when any argument is NULL, so a NULL argument becomes empty
+                    // text; the expression text appears twice per argument in the SQL.
+                    translatedExpList[i] = $"(CASE WHEN ({translatedExpList[i]}) IS NULL THEN '' ELSE CAST(({translatedExpList[i]}) AS VARCHAR) END)";
                 }
                 return new FgcTranslateInfo() { Prefix = "CONCAT(", Separator = ",", Args = translatedExpList, Suffix = ")" };
             });

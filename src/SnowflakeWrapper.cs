@@ -351,9 +351,7 @@ namespace SnowflakeWrapper
 
             if (!string.IsNullOrEmpty(viewName))
             {
-                // LIKE is used, so "%" and "_" in viewName act as wildcards and several views may
-                // match. GetViewSelectSql takes only the first one.
-                cmdText += " AND TABLE_NAME LIKE :p2";
+                cmdText += " AND TABLE_NAME = :p2";
                 parameters.Add(new SnowflakeDbParameter { ParameterName = "p2", DbType = DbType.String, Value = viewName });
             }
 
@@ -391,9 +389,7 @@ namespace SnowflakeWrapper
             parameters.Add(new SnowflakeDbParameter { ParameterName = "p1", DbType = DbType.String, Value = typeText });
             if (!string.IsNullOrEmpty(tableName))
             {
-                // As in GetAllViews, the table name is matched with LIKE, so wildcard characters
-                // in it widen the match.
-                cmdText += " AND TABLE_NAME LIKE :p2";
+                cmdText += " AND TABLE_NAME = :p2";
                 parameters.Add(new SnowflakeDbParameter { ParameterName = "p2", DbType = DbType.String, Value = tableName });
             }
 

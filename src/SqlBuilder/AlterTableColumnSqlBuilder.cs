@@ -103,18 +103,17 @@ namespace SnowflakeWrapper.SqlBuilder
             if (diff.HasFlag(ColumnPropertyType.DBType) || diff.HasFlag(ColumnPropertyType.Require) ||
                  diff.HasFlag(ColumnPropertyType.MaxLength))
             {
-                var notNullSql = "";
-                if (diff.HasFlag(ColumnPropertyType.Require))
-                {
-                    // NULL or NOT NULL is appended only when requiredness changed; otherwise only
-                    // the type is restated.
-                    notNullSql = newColumnDefine.Require ? "NOT NULL" : "NULL";
-                }
-
                 var tableNameFull = SnowflakeDBUtilities.Instance.GetWrapperFullName(tableName, tableSchema);
                 var columnName = SnowflakeDBUtilities.Instance.GetObjectNameWithSeparator(newColumnDefine.Name);
                 // Uses the new name because any rename has already been emitted above.
-                yield return $"{AlterTablePrefix} {tableNameFull} ALTER COLUMN {columnName} {newColumnDefine.DBType} {notNullSql}";
+                yield return $"{AlterTablePrefix} {tableNameFull} ALTER COLUMN {columnName} {newColumnDefine.DBType}";
+                if (diff.HasFlag(ColumnPropertyType.Require))
+                {
+                    // Requiredness changes in a statement of its own, only when it changed.
+                    yield return newColumnDefine.Require
+                        ? GetColumnSetNotNullSql(tableSchema, tableName, newColumnDefine.Name)
+                        : GetColumnDropNotNullSql(tableSchema, tableName, newColumnDefine.Name);
+                }
             }
 
             if (diff.HasFlag(ColumnPropertyType.IsUnique) && newColumnDefine.IsUnique)
@@ -268,7 +267,7 @@ namespace SnowflakeWrapper.SqlBuilder
                 case "bool":
                     return "BOOLEAN";
                 case "byte[]":
-                    return "OBJECT";
+                    return "BINARY";
             }
 
             // Any other .NET type falls back to varchar(500).

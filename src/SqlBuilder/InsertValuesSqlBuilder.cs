@@ -115,6 +115,10 @@ namespace SnowflakeWrapper.SqlBuilder
             {
                 parameter.DbType = System.Data.DbType.Decimal;
             }
+            else if (value is byte[])
+            {
+                parameter.DbType = System.Data.DbType.Binary;
+            }
             return parameter;
         }
     }

@@ -38,9 +38,8 @@ namespace SnowflakeWrapper.SqlBuilder
             if (newPrimaryKey.PrimaryKeys.Any())
             {
                 tableName = SnowflakeDBUtilities.Instance.GetWrapperFullName(tableName, destSchema);
-                // Key column names are joined as given, without the separator quoting applied to
-                // the table name.
-                yield return $"ALTER TABLE {tableName} ADD PRIMARY KEY({string.Join(",", newPrimaryKey.PrimaryKeys)})";
+                // Key column names are quoted like the table name.
+                yield return $"ALTER TABLE {tableName} ADD PRIMARY KEY({string.Join(",", newPrimaryKey.PrimaryKeys.Select(SnowflakeDBUtilities.Instance.GetObjectNameWithSeparator))})";
             }
         }
 

@@ -147,9 +147,8 @@ namespace SnowflakeWrapper.SqlBuilder
             // A null definition or null or empty key list produces no key clause.
             if (pkDefine?.PrimaryKeys?.Any() == true)
             {
-                // Key names are joined as given, unlike the DataTable overload which quotes each
-                // column name.
-                return ", PRIMARY KEY (" + string.Join(",", pkDefine.PrimaryKeys) + ")";
+                // Key names are quoted, as in the DataTable overload.
+                return ", PRIMARY KEY (" + string.Join(",", pkDefine.PrimaryKeys.Select(SnowflakeDBUtilities.Instance.GetObjectNameWithSeparator)) + ")";
             }
 
             return "";

@@ -92,3 +92,6 @@ CREATE OR REPLACE FUNCTION public.day(timestamp) RETURNS int LANGUAGE sql IMMUTA
 CREATE OR REPLACE FUNCTION public.listagg_add(text, text, text) RETURNS text LANGUAGE sql IMMUTABLE
 AS 'SELECT CASE WHEN $2 IS NULL THEN $1 WHEN $1 IS NULL THEN $2 ELSE $1 || $3 || $2 END';
 CREATE OR REPLACE AGGREGATE public.listagg(text, text) (SFUNC = public.listagg_add, STYPE = text);
+-- Snowflake's CONCAT gives NULL when an argument is NULL (text arguments; others reach PostgreSQL's).
+CREATE OR REPLACE FUNCTION public.concat(VARIADIC text[]) RETURNS text LANGUAGE sql IMMUTABLE
+AS $$SELECT CASE WHEN array_position($1, NULL) IS NULL THEN array_to_string($1, '') END$$;

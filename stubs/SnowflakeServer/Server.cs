@@ -230,11 +230,10 @@ namespace SnowflakeServer
             {
                 return $"SELECT \"INFORMATION_SCHEMA\".drop_constraint({Literal(match.Groups[1].Value)}, 'p', NULL)";
             }
-            // ALTER COLUMN c <type> [NOT NULL | NULL] restates the type and, when given, the requiredness.
-            if ((match = Regex.Match(sql, $@"^(ALTER\s+TABLE\s+.+?\s+)(ALTER\s+COLUMN\s+{Name})\s+(?!(?:SET|DROP|TYPE)\b)(.+?)(?:\s+(NOT\s+)?(NULL))?$", RegexOptions.IgnoreCase | RegexOptions.Singleline)).Success)
+            // ALTER COLUMN c <type> restates the type.
+            if ((match = Regex.Match(sql, $@"^(ALTER\s+TABLE\s+.+?\s+ALTER\s+COLUMN\s+{Name})\s+(?!(?:SET|DROP|TYPE)\b)(.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)).Success)
             {
-                var column = match.Groups[2].Value;
-                sql = $"{match.Groups[1].Value}{column} TYPE {match.Groups[3].Value}" + (match.Groups[5].Success ? $", {column} {(match.Groups[4].Success ? "SET" : "DROP")} NOT NULL" : "");
+                sql = $"{match.Groups[1].Value} TYPE {match.Groups[2].Value}";
             }
             if ((match = Regex.Match(sql, $@"^CALL\s+((?:{Name}\.)*({Name}))\s*\((.*)\)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)).Success)
             {

@@ -49,14 +49,16 @@ public class FormulaMigrationTests : WrapperTest
         Assert.Equal(new[]
         {
             "ALTER TABLE \"S\".\"T\" RENAME COLUMN \"A\" TO \"B\"",
-            "ALTER TABLE \"S\".\"T\" ALTER COLUMN \"B\" varchar(20) NOT NULL",
+            "ALTER TABLE \"S\".\"T\" ALTER COLUMN \"B\" varchar(20)",
+            "ALTER TABLE \"S\".\"T\" ALTER COLUMN \"B\" SET NOT NULL",
             "ALTER TABLE \"S\".\"T\" ADD UNIQUE (\"B\")"
         }, builder.GetMigrateColumnSql("S", "T", plain, unique));
         Assert.Equal(new[]
         {
             "ALTER TABLE \"S\".\"T\" DROP UNIQUE (\"B\")",
             "ALTER TABLE \"S\".\"T\" RENAME COLUMN \"B\" TO \"A\"",
-            "ALTER TABLE \"S\".\"T\" ALTER COLUMN \"A\" varchar(10) NULL"
+            "ALTER TABLE \"S\".\"T\" ALTER COLUMN \"A\" varchar(10)",
+            "ALTER TABLE \"S\".\"T\" ALTER COLUMN \"A\" DROP NOT NULL"
         }, builder.GetMigrateColumnSql("S", "T", unique, plain));
         Assert.Empty(builder.GetMigrateColumnSql("S", "T", plain, plain));
     }
@@ -68,7 +70,7 @@ public class FormulaMigrationTests : WrapperTest
         var keyA = new FgcPrimaryKeyDefine { PrimaryKeys = { "A" } };
         var keyB = new FgcPrimaryKeyDefine { PrimaryKeys = { "B" } };
         Assert.Equal(new[] { "ALTER TABLE \"S\".\"T\" DROP PRIMARY KEY" }, builder.GetDropPrimaryKeysSql("S", "T", keyA, keyB));
-        Assert.Equal(new[] { "ALTER TABLE \"S\".\"T\" ADD PRIMARY KEY(B)" }, builder.GetAddPrimaryKeysSql("S", "T", keyA, keyB));
+        Assert.Equal(new[] { "ALTER TABLE \"S\".\"T\" ADD PRIMARY KEY(\"B\")" }, builder.GetAddPrimaryKeysSql("S", "T", keyA, keyB));
         Assert.Empty(builder.GetDropPrimaryKeysSql("S", "T", keyA, keyA).Concat(builder.GetAddPrimaryKeysSql("S", "T", keyA, keyA)));
         Assert.Equal(new[] { "DROP VIEW IF EXISTS \"S\".\"V\"", "CREATE VIEW \"S\".\"V\" AS SELECT 1" }, builder.GetMigrateViewSql("S", "V", "V", "SELECT 1"));
         Assert.Equal(new[] { "CREATE VIEW \"S\".\"W\" AS SELECT 1", "DROP VIEW IF EXISTS \"S\".\"V\"" }, builder.GetMigrateViewSql("S", "V", "W", "SELECT 1"));
@@ -79,25 +81,25 @@ public class FormulaMigrationTests : WrapperTest
         Recreate("T17B");
         var columns = new List<FgcColumnDefine>
         {
-            new FgcColumnDefine { Name = "ID", DBType = "INTEGER", Require = true, AutoIncrement = true, AutoIncrementSeed = 1, AutoIncrementStep = 1 },
+            new FgcColumnDefine { Name = "Id", DBType = "INTEGER", Require = true, AutoIncrement = true, AutoIncrementSeed = 1, AutoIncrementStep = 1 },
             new FgcColumnDefine { Name = "NAME", DBType = "varchar(30)", IsUnique = true }
         };
-        var oldKey = new FgcPrimaryKeyDefine { PrimaryKeys = { "\"ID\"" } };
-        var newKey = new FgcPrimaryKeyDefine { PrimaryKeys = { "\"ID\"", "\"AT\"" } };
+        var oldKey = new FgcPrimaryKeyDefine { PrimaryKeys = { "Id" } };
+        var newKey = new FgcPrimaryKeyDefine { PrimaryKeys = { "Id", "At" } };
         var sqls = builder.GetCreateTableSql("PUBLIC", "T17", columns, oldKey)
             .Concat(builder.GetRenameTableSql("PUBLIC", "T17", "T17B"))
-            .Concat(builder.GetCreateColumnSql("PUBLIC", "T17B", new FgcColumnDefine { Name = "AT", DBType = "TIME" }))
+            .Concat(builder.GetCreateColumnSql("PUBLIC", "T17B", new FgcColumnDefine { Name = "At", DBType = "TIME" }))
             .Concat(builder.GetDropPrimaryKeysSql("PUBLIC", "T17B", oldKey, newKey))
             .Concat(builder.GetAddPrimaryKeysSql("PUBLIC", "T17B", oldKey, newKey))
             .Concat(builder.GetMigrateColumnSql("PUBLIC", "T17B", columns[1], new FgcColumnDefine { Name = "NAME", DBType = "varchar(40)", Require = true, IsUnique = true }))
-            .Concat(builder.GetCreateViewSql("PUBLIC", "V17", "SELECT \"NAME\", \"AT\" FROM \"PUBLIC\".\"T17B\""));
+            .Concat(builder.GetCreateViewSql("PUBLIC", "V17", "SELECT \"NAME\", \"At\" FROM \"PUBLIC\".\"T17B\""));
         foreach (var sql in sqls)
         {
             Wrapper.ExecuteNonQueryCommand(sql);
         }
         var table = Wrapper.GetTableDefine("PUBLIC", "T17B");
-        Assert.Equal("ID NAME AT", string.Join(" ", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
-        Assert.Equal("ID AT", string.Join(" ", table.PrimaryKey.Select(c => c.ColumnName)));
+        Assert.Equal("Id NAME At", string.Join(" ", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
+        Assert.Equal("Id At", string.Join(" ", table.PrimaryKey.Select(c => c.ColumnName)));
         Assert.Equal((40, false, "true"), (table.Columns["NAME"].ExtendedProperties["LinkedDBColumnCharLength"], table.Columns["NAME"].AllowDBNull, table.Columns["NAME"].ExtendedProperties["ForguncyUnique"]));
         Assert.True(Wrapper.IsViewExist("PUBLIC", "V17"));
     }

@@ -69,7 +69,7 @@ public class TableTests : WrapperTest
     }
 
     [Fact]
-    public void ColumnsAreEdited()
+    public async Task ColumnsAreEdited()
     {
         Recreate("T6", "CREATE TABLE \"PUBLIC\".\"T6\" (\"A\" varchar(20) DEFAULT 'x', \"B\" INTEGER)");
         DataColumnCollection Columns() => Wrapper.GetTableDefine("PUBLIC", "T6").Columns;
@@ -100,6 +100,11 @@ public class TableTests : WrapperTest
         Assert.False(Columns()["E"].AllowDBNull);
         Wrapper.UpdateColumn("PUBLIC", "T6", "E", ColumnUpdateType.NotNull, false);
         Assert.True(Columns()["E"].AllowDBNull);
+
+        Wrapper.AddColumn("PUBLIC", "T6", new DataColumn("F", typeof(byte[])));
+        await Wrapper.InsertRowAsync("PUBLIC", "T6", new Dictionary<string, object> { ["F"] = new byte[] { 1, 255 } }, null);
+        Assert.Equal("BINARY", Columns()["F"].ExtendedProperties["LinkedDBColumnType"]);
+        Assert.Equal(new byte[] { 1, 255 }, (byte[])Scalar("SELECT \"F\" FROM \"PUBLIC\".\"T6\""));
     }
 
     [Fact]

@@ -31,7 +31,7 @@ public class ViewProcedureTests : WrapperTest
         Assert.Equal(8L, Scalar("SELECT \"A\" FROM \"PUBLIC\".\"V8\""));
         Wrapper.EditView("PUBLIC", "V8", "V8B", "SELECT \"A\" * 3 AS \"A\" FROM \"PUBLIC\".\"T8\"", true);
         Assert.Equal(12L, Scalar("SELECT \"A\" FROM \"PUBLIC\".\"V8B\""));
-        Assert.Equal(new[] { "V8B" }, Wrapper.GetDBAllViewInfo("PUBLIC", "V8%").Select(v => v.Name));
+        Assert.Equal(new[] { "V8B" }, Wrapper.GetDBAllViewInfo("PUBLIC").Select(v => v.Name).Where(n => n.StartsWith("V8")));
 
         Assert.ThrowsAny<Exception>(() => Wrapper.EditView("PUBLIC", "V8B", "V8B", "SELECT \"NO_SUCH\" FROM \"PUBLIC\".\"T8\"", true));
         Assert.Equal(12L, Scalar("SELECT \"A\" FROM \"PUBLIC\".\"V8B\""));
