@@ -172,10 +172,10 @@ namespace SnowflakeWrapper
                     IdentityIncrement = row["IDENTITY_INCREMENT"].IsEmpty() ? 0 : int.Parse(row["IDENTITY_INCREMENT"].ToString())
                 }).ToList();
 
-            var tableName2 = SnowflakeDBUtilities.Instance.GetWrapperFullName(tableName, tableSchema);
+            var fullTableName = SnowflakeDBUtilities.Instance.GetWrapperFullName(tableName, tableSchema);
             // DESC TABLE is the source of the primary and unique key flags. The
             // INFORMATION_SCHEMA.COLUMNS query above does not return them.
-            var uniqueOrPrimaryKeyConstraintColumns = FillData("DESC TABLE " + tableName2).Rows.Cast<DataRow>().Select(row => new DataTableColumnDefineOnTable
+            var uniqueOrPrimaryKeyConstraintColumns = FillData("DESC TABLE " + fullTableName).Rows.Cast<DataRow>().Select(row => new DataTableColumnDefineOnTable
             {
                 Name = row["name"] as string,
                 Type = row["type"],
@@ -186,7 +186,7 @@ namespace SnowflakeWrapper
             var selectSql = string.Join(',', columnDefineList.Select(c => SnowflakeDBUtilities.Instance.GetObjectNameWithSeparator(c.Name)));
             // LIMIT 0 returns no rows, only the column shape. Columns are listed by name in
             // ordinal order so that the shape matches columnDefineList.
-            var dataSql = $"SELECT {selectSql} FROM {tableName2} LIMIT 0";
+            var dataSql = $"SELECT {selectSql} FROM {fullTableName} LIMIT 0";
             var table = FillData(dataSql);
             table.TableName = tableName;
 
@@ -540,9 +540,9 @@ namespace SnowflakeWrapper
             {
                 // Time values arrive as text and are parsed as DateTime, keeping only the time of
                 // day. For example, "13:05:00" becomes 13:05:00.
-                if (DateTime.TryParse(value?.ToString(), out var timeSpan))
+                if (DateTime.TryParse(value?.ToString(), out var dateTime))
                 {
-                    return timeSpan.TimeOfDay;
+                    return dateTime.TimeOfDay;
                 }
                 else
                 {
