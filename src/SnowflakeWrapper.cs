@@ -30,7 +30,6 @@ namespace SnowflakeWrapper
     {
         private SnowflakeDbConnection _dbConnection;
         private SnowflakeDbTransaction _transaction;
-        private IDataBaseWrapper _dataBaseWrapperImplementation;
         // Removes a parenthesised length or precision, e.g. "NUMBER(38,0)" becomes "NUMBER".
         private static readonly System.Text.RegularExpressions.Regex _dataTypeFilterRegex = new System.Text.RegularExpressions.Regex(@"\(.*?\)");
         public SnowflakeWrapper(string connectionString) : base(connectionString, new Guid("637a6546-e4f0-4319-81a5-ffed2634da99"))

@@ -100,7 +100,7 @@ namespace SnowflakeWrapper.SqlBuilder
                 parameter.DbType = System.Data.DbType.String;
                 // TimeSpan is sent as text in the form hh:mm:ss, matching how TIME columns are
                 // read back.
-                parameter.Value = (value as TimeSpan?).ToString();
+                parameter.Value = value.ToString();
             }
             else if (value is bool)
             {

@@ -52,7 +52,7 @@ namespace SnowflakeWrapper.SqlBuilder
             {
                 tableName = SnowflakeDBUtilities.Instance.GetWrapperFullName(tableName, destSchema);
                 // The statement names no key columns because a table has at most one primary key.
-                yield return $"ALTER TABLE {tableName} " + $"DROP PRIMARY KEY";
+                yield return $"ALTER TABLE {tableName} DROP PRIMARY KEY";
             }
         }
 

@@ -94,8 +94,8 @@ namespace SnowflakeWrapper.SqlBuilder
             foreach (DataColumn dataColumn in dataTable.Columns)
             {
                 string columnName = SnowflakeDBUtilities.Instance.GetObjectNameWithSeparator(dataColumn.ColumnName);
-                string? typeString = AlterTableColumnSqlBuilder.GetColumnTypeString(dataColumn);
-                string? constraint = AlterTableColumnSqlBuilder.GetColumnConstraint(dataColumn);
+                string typeString = AlterTableColumnSqlBuilder.GetColumnTypeString(dataColumn);
+                string constraint = AlterTableColumnSqlBuilder.GetColumnConstraint(dataColumn);
 
                 columns.Add($"{columnName} {typeString} {constraint}");
             }
@@ -142,7 +142,7 @@ namespace SnowflakeWrapper.SqlBuilder
             return "";
         }
 
-        private static string CreateMultiPrimaryKeySql(FgcPrimaryKeyDefine? pkDefine)
+        private static string CreateMultiPrimaryKeySql(FgcPrimaryKeyDefine pkDefine)
         {
             // A null definition or null or empty key list produces no key clause.
             if (pkDefine?.PrimaryKeys?.Any() == true)
