@@ -106,7 +106,7 @@ namespace SnowflakeWrapper
             return new SnowflakeDbDataAdapter(cmd as SnowflakeDbCommand);
         }
 
-        public int DefaultMaxColumnLength => 500;
+        public int DefaultMaxColumnLength => AlterTableColumnSqlBuilder.DefaultMaxColumnLength;
 
         public IDictionary<string, string> CommonlyUsedStatements => BaseCommonlyStatements;
 
